@@ -52,9 +52,9 @@ internal static class ServerSeedMt5
     {
         Directory.CreateDirectory(roamingTerminalDir);
         string path = Path.Combine(roamingTerminalDir, "origin.txt");
-        // The file holds the normalized install path plus a newline, written as ASCII; characters
-        // outside ASCII are written as '?'.
-        File.WriteAllText(path, NormalizeInstallPath(installDir) + Environment.NewLine, Encoding.ASCII);
+        // The file holds the normalized install path plus a newline, written as UTF-16LE like the
+        // hash input, so characters outside ASCII are kept.
+        File.WriteAllText(path, NormalizeInstallPath(installDir) + Environment.NewLine, Encoding.Unicode);
     }
 
     /// <summary>

@@ -15,7 +15,7 @@ public class LauncherTests : IDisposable
 
     public LauncherTests()
     {
-        install = Path.Combine(root, "MT5");
+        install = Path.Combine(root, "交易", "MT5");
         config = Path.Combine(root, "xdg");
         Directory.CreateDirectory(install);
         foreach (string exe in new[] { "LauncherMt5.exe", "terminal64.exe" })
