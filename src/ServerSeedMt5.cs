@@ -70,8 +70,8 @@ internal static class ServerSeedMt5
         if (!File.Exists(serversDatPath))
             throw new FileNotFoundException("servers.dat missing", serversDatPath);
 
-        string configPart = Path.Combine(installDir, "Config");
-        Directory.CreateDirectory(configPart);
+        string configDir = Path.Combine(installDir, "Config");
+        Directory.CreateDirectory(configDir);
         var roaming = GetRoamingTerminalDir(installDir);
         string roamingConfig = Path.Combine(roaming, "config");
         Directory.CreateDirectory(roamingConfig);
@@ -79,7 +79,7 @@ internal static class ServerSeedMt5
         WriteOriginTxt(roaming, installDir);
 
         // Always refresh on start so server list matches the bundled pack (and stale users get updated).
-        File.Copy(serversDatPath, Path.Combine(configPart, "servers.dat"), overwrite: true);
+        File.Copy(serversDatPath, Path.Combine(configDir, "servers.dat"), overwrite: true);
         // Both copies overwrite unconditionally; the force argument does not change this.
         File.Copy(serversDatPath, Path.Combine(roamingConfig, "servers.dat"), overwrite: true);
     }
